@@ -55,9 +55,14 @@ namespace GALMEZA.Dispatcher
 
             foreach (var action in actions)
             {
-                // If an action throws, the rest of this batch is dropped, since the queue was
-                // already cleared.
-                action();
+                try
+                {
+                    action();
+                }
+                catch (Exception ex)
+                {
+                    Debug.LogException(ex);
+                }
             }
         }
     }
