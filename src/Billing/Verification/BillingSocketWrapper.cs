@@ -171,7 +171,15 @@ namespace GALMEZA.Billing.Verification
 
                 _billingSocket.BeginConnect(_connectionInfo.IPAddress, _connectionInfo.Port, asyncResult =>
                 {
-                    _billingSocket.EndConnect(asyncResult);
+                    try
+                    {
+                        _billingSocket.EndConnect(asyncResult);
+                    }
+                    catch (Exception ex)
+                    {
+                        promise.Reject(ex);
+                        return;
+                    }
                     promise.Resolve(_billingSocket);
 
                 }, null);
@@ -229,7 +237,10 @@ namespace GALMEZA.Billing.Verification
             X509Certificate2 cert = _storage.GetCertificate();
             X509Certificate2Collection collection = new X509Certificate2Collection();
 
-            collection.Add(cert);
+            if (cert != null)
+            {
+                collection.Add(cert);
+            }
 
             return collection;
         }

@@ -7,11 +7,11 @@ namespace GALMEZA.Billing.Verification
     [Serializable]
     public class VerificationData : IPurchaseData
     {
-        public string Email { get; private set; }
-        public string ProductID { get; private set; }
-        public string Token { get; private set; }
-        public PurchaseType Type { get; private set; }
-        public StoreType Store { get; private set; }
+        public string Email { get; set; }
+        public string ProductID { get; set; }
+        public string Token { get; set; }
+        public PurchaseType Type { get; set; }
+        public StoreType Store { get; set; }
         public long PaymentID { get; set; }
 
         public VerificationData(string productID, string token, string email, PurchaseType type, StoreType store)
