@@ -88,8 +88,8 @@ namespace GALMEZA
 
         private static byte[] ValidatedDecryptCommandBytes(byte[] encryptedBytes)
         {
-            byte[] cryptedKey = Convert.FromBase64String(Encoding.UTF8.GetString(encryptedBytes));
-            return _aes.CreateDecryptor().TransformFinalBlock(cryptedKey, 0, cryptedKey.Length);
+            byte[] cipherBytes = Convert.FromBase64String(Encoding.UTF8.GetString(encryptedBytes));
+            return _aes.CreateDecryptor().TransformFinalBlock(cipherBytes, 0, cipherBytes.Length);
         }
 
         #endregion
