@@ -10,7 +10,7 @@ namespace GALMEZA.Billing.Verification
     {
         private float _waitTime;
 
-        public BasicTimer(MonoBehaviour beh, OnTimerCompleteCallback callback, bool isInfitite, float time) : base(beh, callback, isInfitite)
+        public BasicTimer(MonoBehaviour beh, OnTimerCompleteCallback callback, bool isInfinite, float time) : base(beh, callback, isInfinite)
         {
             _waitTime = time;
         }

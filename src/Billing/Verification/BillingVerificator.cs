@@ -29,7 +29,7 @@ namespace GALMEZA.Billing.Verification
 
         public event VerificationResultDelegate OnVerificationResult;
 
-        #region Unty
+        #region Unity
 
 
         private void Start()

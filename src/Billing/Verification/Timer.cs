@@ -20,12 +20,12 @@ namespace GALMEZA.Billing.Verification
         /// <summary>
         /// beh must stay active, because Unity cannot start coroutines on an inactive object.
         /// </summary>
-        protected Timer(MonoBehaviour beh, OnTimerCompleteCallback callback, bool isInfitite)
+        protected Timer(MonoBehaviour beh, OnTimerCompleteCallback callback, bool isInfinite)
         {
             _coroutineRunner = beh;
             _completeCallback = callback;
 
-            IsInfinite = isInfitite;            
+            IsInfinite = isInfinite;            
         }
         
         protected abstract IEnumerator TimerBehaviour();

@@ -52,10 +52,10 @@ namespace GALMEZA.Billing.Verification
 
             // Up to 255 chars, the length takes two bytes with the high byte first, e.g. 100
             // becomes {0, 100}.
-            byte[] receipLenightBuffer = token.Length > 255 ? BitConverter.GetBytes(token.Length) : new byte[2] { 0,  (byte)token.Length }; bufferSize += 2;
+            byte[] receiptLengthBuffer = token.Length > 255 ? BitConverter.GetBytes(token.Length) : new byte[2] { 0,  (byte)token.Length }; bufferSize += 2;
             byte[] receiptBuffer = encoding.GetBytes(token); bufferSize += receiptBuffer.Length;
 
-            byte[] productIDLenigthBuffer = new byte[1] { (byte)productId.Length }; bufferSize++;
+            byte[] productIDLengthBuffer = new byte[1] { (byte)productId.Length }; bufferSize++;
             byte[] productIDBuffer = encoding.GetBytes(productId); bufferSize += productIDBuffer.Length;
 
             // The three trailing single bytes are app ID, consumable flag and store.
@@ -68,9 +68,9 @@ namespace GALMEZA.Billing.Verification
                 ms.WriteByte(type);
                 ms.Write(emailCountBuffer, 0, emailCountBuffer.Length);
                 ms.Write(emailBuffer, 0, emailBuffer.Length);
-                ms.Write(receipLenightBuffer, 0, receipLenightBuffer.Length);
+                ms.Write(receiptLengthBuffer, 0, receiptLengthBuffer.Length);
                 ms.Write(receiptBuffer, 0, receiptBuffer.Length);
-                ms.Write(productIDLenigthBuffer, 0, productIDLenigthBuffer.Length);
+                ms.Write(productIDLengthBuffer, 0, productIDLengthBuffer.Length);
                 ms.Write(productIDBuffer, 0, productIDBuffer.Length);
                 
                 ms.WriteByte(applicationID);
